@@ -124,11 +124,11 @@ static class Pose
     {
         return (Dictionary<string,object>)Js.Parse("{\"legB\":[-4,4],\"legF\":[6,4],\"armB\":[8,8],\"armF\":[12,8],\"lean\":1,\"ts\":1,\"ss\":1,\"fpB\":null,\"fpF\":null,\"lift\":0,\"dx\":0,\"xs\":1,\"air\":null,\"groundAll\":false,\"head\":0,\"sword\":{\"on\":false,\"psi\":90,\"bl\":1,\"flare\":false,\"trail\":null,\"crescent\":null}}");
     }
-    public static double N(Dictionary<string,object> p,string k,double def){ object v; return p.TryGetValue(k,out v)?Js.Num(v,def):def; }
+    public static double N(Dictionary<string,object> p,string k,double def=0){ object v; return p.TryGetValue(k,out v)?Js.Num(v,def):def; }
     /// <summary>
     /// Returns def if the key is missing, the value is not a list, or the index is out of range.
     /// </summary>
-    public static double A(Dictionary<string,object> p,string k,int i,double def){ object v; if(!p.TryGetValue(k,out v))return def; IList<object> a=Js.Arr(v); return a!=null && a.Count>i?Js.Num(a[i],def):def; }
+    public static double A(Dictionary<string,object> p,string k,int i,double def=0){ object v; if(!p.TryGetValue(k,out v))return def; IList<object> a=Js.Arr(v); return a!=null && a.Count>i?Js.Num(a[i],def):def; }
     public static double? NN(Dictionary<string,object> p,string k){ object v; return p.TryGetValue(k,out v)?Js.NumN(v):null; }
     public static void SetA(Dictionary<string,object> p,string k,int i,double v)
     {

@@ -200,7 +200,7 @@ static class Spine {
         // The bound is inclusive, so the last key lands exactly on dur (21 keys for 20 steps).
         for (int i = 0; i <= n; i++) {
             double t = n == 0 ? 0 : dur * i / (double)n;
-            Dictionary<string, double> k = Exporter.PoseAt(a, t, rig);
+            Dictionary<string, object> k = Exporter.PoseAt(a, t, rig);
             double tt = R(t);
             double lean = Pose.N(k, "lean"), head = Pose.N(k, "head"), ts = Pose.N(k, "ts", 1), ss = Pose.N(k, "ss", 1), xs = Pose.N(k, "xs", 1);
             double dx = Pose.N(k, "dx");
