@@ -32,7 +32,8 @@ internal static class SkelBuilder
         f.Controls.Add(UI.Lbl("Z", 196, 404, 14, Th.Dim, Th.F8));
         NumericUpDown nz = UI.Num(212, 400, 60, -999, 999, 0, 0);
         f.Controls.AddRange(new Control[] { nx, ny, nz });
-        f.Controls.Add(UI.Lbl("X e Y: posto nel genitore. Z: ordine di disegno (piu' alto = sopra).", 12, 430, 260, Th.Dim, Th.F8));
+        Label hint = UI.Lbl("X e Y: posto nel genitore. Z: ordine di disegno (piu' alto = sopra).", 12, 430, 260, Th.Dim, Th.F8);
+        hint.Height = 34; f.Controls.Add(hint);
 
         // ---- forme ----
         f.Controls.Add(UI.Lbl("Forme dell'osso", 290, 10, 240, Th.Dim, Th.F9));
@@ -42,7 +43,8 @@ internal static class SkelBuilder
         f.Controls.Add(fname);
         Panel piv = new Panel { Left = 290, Top = 262, Width = 240, Height = 240, BackColor = Th.Bg0, Cursor = Cursors.Cross };
         f.Controls.Add(piv);
-        f.Controls.Add(UI.Lbl("Clic sull'immagine: perno (il punto che ruota).", 290, 506, 240, Th.Dim, Th.F8));
+        Label hint2 = UI.Lbl("Clic sull'immagine: perno (il punto che ruota).", 290, 506, 240, Th.Dim, Th.F8);
+        hint2.Height = 34; f.Controls.Add(hint2);
 
         // ---- anteprima ----
         f.Controls.Add(UI.Lbl("Anteprima", 550, 10, 330, Th.Dim, Th.F9));

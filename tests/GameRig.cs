@@ -78,8 +78,11 @@ static class GameRig
     /// <summary>Program.Main, come lo avvia il sistema.</summary>
     public static void Main(params string[] args)
     {
-        try { typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args }); }
-        catch (TargetInvocationException e) { throw e.InnerException; }
+        Sta.Run(() =>
+        {
+            try { typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args }); }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+        });
     }
 
     /// <summary>Quanti pixel non trasparenti ha l'immagine.</summary>
