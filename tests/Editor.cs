@@ -49,23 +49,31 @@ static class Editor
     }
 
     /// <summary>Fa <paramref name="run"/> mentre le finestre modali che apre ricevono, una per volta, le risposte date.</summary>
+    static int depth;
     public static void Modal(Action run, params Action<Form>[] answers)
     {
         var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        int next = 0, extra = 0;
+        int next = 0, extra = 0, my = ++depth;
+        Exception err = null;
         var t = new Timer { Interval = 60 };
         t.Tick += delegate
         {
-            Form d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && !seen.Contains(x));
+            // risponde solo la Modal piu' interna
+            Form d = depth != my ? null : Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && !seen.Contains(x));
             if (d == null) return;
             seen.Add(d);
             // una finestra non attesa si chiude, perche' la prova non resti ferma
             // la risposta parte dal ciclo della finestra, cosi' il timer continua a girare se ne apre un'altra
-            if (next < answers.Length) { var a = answers[next++]; d.BeginInvoke((Action)(() => a(d))); }
+            if (next < answers.Length)
+            {
+                var a = answers[next++];
+                d.BeginInvoke((Action)(() => { try { a(d); } catch (Exception e) { err = err ?? e; Answer(d, DialogResult.Cancel); } }));
+            }
             else { extra++; Answer(d, DialogResult.Cancel); }
         };
         t.Start();
-        try { run(); } finally { t.Stop(); t.Dispose(); }
+        try { run(); } finally { t.Stop(); t.Dispose(); depth--; }
+        if (err != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(err).Throw();
         if (next < answers.Length || extra > 0) throw new Exception("finestre attese: " + answers.Length + ", aperte: " + (next + extra));
     }
     public static void Answer(Form d, DialogResult r) { d.DialogResult = r; d.Close(); }
