@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -52,6 +53,10 @@ static class Editor
     static int depth;
     public static void Modal(Action run, params Action<Form>[] answers)
     {
+        // le finestre di file di Mono partono dall'ultima cartella e vi fanno le miniature su un thread che puo' bloccarsi
+        // con la loro chiusura: si parte da una cartella vuota
+        string empty = Path.Combine(GameRig.Root, "vuota"); Directory.CreateDirectory(empty);
+        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("SetValue").Invoke(null, new object[] { "FileDialog", "LastFolder", empty });
         var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
         int next = 0, extra = 0, my = ++depth;
         Exception err = null;

@@ -46,6 +46,7 @@ static class GameRig
         if (!made)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(Root, true); } catch { } };
             Directory.CreateDirectory(Dir);
             var pd = new List<string>();
             foreach (var kv in Parts)
