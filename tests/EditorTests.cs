@@ -142,6 +142,13 @@ public class EditorTests : IDisposable
             d => Editor.FileAnswer(d, svg));
         // il vettoriale si rasterizza con il lato lungo a 300
         Assert.Equal(new Size(150, 300), f.P.Rig.Parts["head"].Img.Size);
+        string pdf = GameRig.Temp("foot") + ".pdf";
+        File.WriteAllText(pdf, ModesTests.Pdf(new[] { "90 30" }, new[] { "0 0 1 rg 0 0 90 30 re f" }));
+        Editor.Modal(() => Editor.Menu(f, "Personaggio", "Sostituisci immagine di un pezzo (umano del gioco)..."),
+            d => { Editor.Pick(Editor.Find<DropBtn>(d, x => true), 5); Editor.Click(Editor.Btn(d, "Scegli PNG...")); },
+            d => Editor.FileAnswer(d, pdf));
+        Assert.Equal(new Size(300, 100), f.P.Rig.Parts["foot"].Img.Size);
+        Assert.Equal(Color.Blue.ToArgb(), f.P.Rig.Parts["foot"].Img.GetPixel(150, 50).ToArgb());
         Assert.EndsWith("*", f.Text);
     });
 
