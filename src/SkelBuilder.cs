@@ -151,7 +151,7 @@ internal static class SkelBuilder
         f.Controls.Add(new TxtBtn("Carica immagine...", delegate
         {
             if (form() == null) return;
-            using (var dlg = new OpenFileDialog { Filter = "Immagini e vettoriali|*.png;*.svg;*.svgz;*.ai;*.pdf|PNG|*.png|SVG / AI / PDF|*.svg;*.svgz;*.ai;*.pdf" })
+            using (var dlg = new OpenFileDialog { Filter = "Immagini e vettoriali|*.png;" + Vec.FilterExts + "|PNG|*.png|SVG / AI / PDF|" + Vec.FilterExts })
             {
                 if (dlg.ShowDialog(f) != DialogResult.OK) return;
                 try
