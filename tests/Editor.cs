@@ -30,6 +30,13 @@ static class Editor
 
     public static void Click(Control c) { Call(c, typeof(Control), "OnClick", EventArgs.Empty); Application.DoEvents(); }
     public static void Key(Form f, Keys k) { Call(f, typeof(Control), "OnKeyDown", new KeyEventArgs(k)); Application.DoEvents(); }
+    // come il ciclo dei messaggi: il controllo col fuoco preelabora WM_KEYDOWN e lo riceve solo se non l'ha consumato
+    public static void Press(Control c, Keys k)
+    {
+        var m = Message.Create(c.Handle, 0x100, (IntPtr)(int)k, IntPtr.Zero);
+        if (!c.PreProcessMessage(ref m)) Call(c, typeof(Control), "WndProc", m);
+        Application.DoEvents();
+    }
     public static void Mouse(Control c, string what, int x, int y, MouseButtons b = MouseButtons.Left, int delta = 0)
     { Call(c, typeof(Control), "OnMouse" + what, new MouseEventArgs(b, 1, x, y, delta)); }
     public static void Drag(Control c, System.Drawing.PointF a, System.Drawing.PointF b)
