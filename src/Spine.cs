@@ -53,6 +53,8 @@ static class Spine {
                 g.CompositingMode = CompositingMode.SourceCopy;
                 foreach (string pn in Rig.PartNames) {
                     PartDef d = P[pn];
+                    // Mono applies SourceCopy outside the drawn rectangle too: the clip keeps the earlier parts.
+                    g.SetClip(new Rectangle(pos[pn].X, pos[pn].Y, d.W, d.H));
                     g.DrawImage(d.Img, pos[pn].X, pos[pn].Y, d.W, d.H);
                 }
             }

@@ -58,7 +58,8 @@ internal static class SpineCustom {
             // SourceCopy keeps each image's alpha as it is instead of blending it onto the empty
             // sheet.
             g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-            foreach (var kv in vars) g.DrawImage(kv.Value.Img, pos[kv.Key].X, pos[kv.Key].Y, kv.Value.Img.Width, kv.Value.Img.Height);
+            // Mono applies SourceCopy outside the drawn rectangle too: the clip keeps the earlier images.
+            foreach (var kv in vars) { g.SetClip(new Rectangle(pos[kv.Key], kv.Value.Img.Size)); g.DrawImage(kv.Value.Img, pos[kv.Key].X, pos[kv.Key].Y, kv.Value.Img.Width, kv.Value.Img.Height); }
             bmp.Save(Path.Combine(dir, fname + ".png"), ImageFormat.Png);
         }
         var at = new StringBuilder();

@@ -80,6 +80,20 @@ public class RulesTests
         Assert.Same(jump.Frames[2], Exporter.PoseAt(jump, 10, p.Rig));
     }
 
+    // ogni regione che l'atlante Spine elenca ha i pixel del suo pezzo nell'immagine
+    static void AtlasRegionsDrawn(Project p, string dir)
+    {
+        Exporter.Run(p, p.Anims[0], dir, new ExportOpts { Format = 7, All = true }, s => { });
+        string[] l = File.ReadAllLines(Directory.GetFiles(dir, "*.atlas").Single());
+        using (var b = new Bitmap(Path.Combine(dir, l[0])))
+            for (int i = 1; i < l.Length; i++)
+                if (l[i].StartsWith("bounds:"))
+                {
+                    int[] r = l[i].Substring(7).Split(',').Select(int.Parse).ToArray();
+                    Assert.True(b.GetPixel(r[0] + r[2] / 2, r[1] + r[3] / 2).A > 0, l[i - 1]);
+                }
+    }
+
     [Fact]
     public void ExportsWriteEveryAnimationAndRefuseTheGamePackForCustomSkeletons()
     {
@@ -101,6 +115,7 @@ public class RulesTests
         var sheet = Js.Obj(Js.Parse(File.ReadAllText(Path.Combine(dir, "s.json"))));
         Assert.Equal(11, Js.Obj(sheet["frames"]).Count);
         using (var b = new Bitmap(Path.Combine(dir, "s.png"))) Assert.Equal(new Size(4 * 256, 4 * 256), b.Size);
+        AtlasRegionsDrawn(p, Path.Combine(dir, "spine"));
         Project c = Custom();
         o.Format = 6;
         Assert.Contains("scheletro umano", Assert.Throws<Exception>(() => Exporter.Run(c, c.Anims[0], Path.Combine(dir, "c.js"), o, s => { })).Message);
@@ -153,6 +168,7 @@ public class RulesTests
             Assert.Equal(new Size(128, 128), b.Size);
             Assert.Equal(Color.Red.ToArgb(), at(b, 94, 64).ToArgb());
         }
+        AtlasRegionsDrawn(p, GameRig.Temp("spine"));
     }
 
     // ---- SVG ----
