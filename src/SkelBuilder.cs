@@ -11,6 +11,7 @@ internal static class SkelBuilder
     public static bool Show(IWin32Window owner, Skel skel, string title)
     {
         Skel sk = skel.Copy();
+        var was = sk.Bones.ToDictionary(b => b, b => b.Name);   // nome di ogni osso all'apertura
         Form f = UI.Dialog(title, 900, 600);
         bool ok = false, busy = false;
         Bone sel = null;
@@ -214,6 +215,18 @@ internal static class SkelBuilder
         f.ShowDialog(owner);
         if (!ok) return false;
         skel.Bones.Clear(); skel.Bones.AddRange(sk.Bones);
+        // le ossa rinominate portano con se' le loro chiavi in ogni fotogramma del progetto aperto
+        var nf = owner as NiceAnimatorForm;
+        var ren = sk.Bones.Where(b => was.ContainsKey(b) && was[b] != b.Name).SelectMany(b => new[] {
+            new[] { SkelRender.Key(was[b]), SkelRender.Key(b.Name) }, new[] { SkelRender.VKey(was[b]), SkelRender.VKey(b.Name) } }).ToList();
+        if (nf != null && nf.P.Skel == skel)
+            foreach (Anim a in nf.P.Anims)
+                foreach (var fr in a.Frames)
+                {
+                    var vals = ren.Select(k => fr.ContainsKey(k[0]) ? fr[k[0]] : null).ToList();
+                    foreach (var k in ren) fr.Remove(k[0]);
+                    for (int i = 0; i < ren.Count; i++) if (vals[i] == null) fr.Remove(ren[i][1]); else fr[ren[i][1]] = vals[i];
+                }
         return true;
     }
 }

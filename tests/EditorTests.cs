@@ -260,6 +260,34 @@ public class EditorTests : IDisposable
     });
 
     [Fact]
+    public void SkeletonEditorRenamesKeepEachBonesPose() => Sta.Run(() =>
+    {
+        string nan = GameRig.Temp("custom") + ".nan";
+        Project c = Custom();
+        var fr = c.Anims[0].Frames[1];
+        fr["a_seg1"] = 30.0; fr["a_seg2"] = 60.0; fr["v_seg2"] = 1.0;
+        c.Save(nan);
+        f = Editor.Open(nan);
+        var before = f.CurAnim.Frames.Select(J).ToList();
+        Action<Form, string, string> rename = (d, from, to) =>
+        {
+            var bones = Editor.Find<ListBox>(d, l => l.Left == 12);
+            bones.SelectedIndex = Enumerable.Range(0, bones.Items.Count).First(i => bones.Items[i].ToString().Trim() == from);
+            Editor.Find<TextBox>(d, t => t.Left == 12).Text = to;
+            Editor.Click(Editor.Btn(d, "Rinomina"));
+        };
+        string menu = "Modifica scheletro personalizzato (ossa, immagini, forme)...";
+        Editor.Modal(() => Editor.Menu(f, "Personaggio", menu), d => { rename(d, "seg1", "spalla"); Editor.Click(Editor.Btn(d, "Annulla")); });
+        Assert.Equal(before, f.CurAnim.Frames.Select(J));
+        // seg1 e seg2 si scambiano il nome passando per un terzo: ogni posa resta al suo osso
+        Editor.Modal(() => Editor.Menu(f, "Personaggio", menu), d => { rename(d, "seg2", "tmp"); rename(d, "seg1", "seg2"); rename(d, "tmp", "seg1"); Editor.Click(Editor.Btn(d, "OK")); });
+        fr = f.CurAnim.Frames[1];
+        Assert.Equal(new[] { 60.0, 30.0 }, new[] { SkelRender.Ang(fr, "seg1"), SkelRender.Ang(fr, "seg2") });
+        Assert.Equal(new[] { 1, 0 }, new[] { SkelRender.Var(fr, "seg1"), SkelRender.Var(fr, "seg2") });
+        Assert.False(fr.ContainsKey("a_tmp"));
+    });
+
+    [Fact]
     public void StageDragsJointsAndBonesAndChangesTheView() => Sta.Run(() =>
     {
         f = Walk();
