@@ -777,6 +777,7 @@ internal class NiceAnimatorForm : Form
         if (P.Anims.Count <= 1 || CurAnim == null) return;
         if (MessageBox.Show(this, "Eliminare l'animazione \"" + CurAnim.Name + "\"?", "Nice Animator", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
         P.Anims.RemoveAt(AnimIdx);
+        undo.Clear(); // undo entries hold animation indices, which the delete shifts
         // After a delete, the previous animation is selected.
         AnimIdx = Math.Max(0, AnimIdx - 1); FrameIdx = 0;
         Dirty(); InvalidateAll();

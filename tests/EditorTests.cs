@@ -173,6 +173,12 @@ public class EditorTests : IDisposable
         Editor.Modal(() => Editor.Click(Editor.Btn(f, "Elimina")), d => Editor.Answer(d, DialogResult.Yes));
         Assert.Equal(new[] { "idle", "walk", "run", "jump", "nuova" }, f.P.Anims.Select(a => a.Name));
         Assert.Equal("nuova", f.CurAnim.Name);
+        // annullare dopo un'eliminazione non tocca le animazioni rimaste
+        Editor.Pick(Editor.Get<DropBtn>(f, "animBox"), 2);
+        Editor.Click(Editor.Icon(f, "add"));
+        Editor.Modal(() => Editor.Click(Editor.Btn(f, "Elimina")), d => Editor.Answer(d, DialogResult.Yes));
+        Editor.Key(f, Keys.Control | Keys.Z);
+        Assert.Equal(new[] { "idle", "walk", "jump", "nuova" }, f.P.Anims.Select(a => a.Name));
     });
 
     [Fact]
