@@ -156,6 +156,6 @@ class ExportDlg {
         TxtBtn ok = new TxtBtn("Esporta...", doExport, 130, 28) { Left = 400, Top = 440, Primary = true };
         f.Controls.Add(ok);
         f.Controls.Add(new TxtBtn("Annulla", delegate { f.Close(); }, 90, 28) { Left = 300, Top = 440 });
-        f.ShowDialog(owner);
+        using (f) f.ShowDialog(owner);
     }
 }

@@ -78,14 +78,16 @@ static class Exporter
         if (f == null) throw new Exception("Per questo formato serve ffmpeg.exe: mettilo accanto al programma o installalo.");
         ProcessStartInfo si = new ProcessStartInfo(f, "-hide_banner -loglevel error -y " + args);
         si.UseShellExecute = false; si.RedirectStandardError = true; si.CreateNoWindow = true;
-        Process p = Process.Start(si);
-        // Standard error is read to the end before waiting, so ffmpeg cannot block on a full pipe
-        // while this side waits for it to exit.
-        string err = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        // Only the last 600 characters of ffmpeg's output go into the message.
-        if (p.ExitCode != 0) throw new Exception("ffmpeg non ha completato l'operazione.\n" +
-            err.Substring(Math.Max(0, err.Length - 600)));
+        using (Process p = Process.Start(si))
+        {
+            // Standard error is read to the end before waiting, so ffmpeg cannot block on a full pipe
+            // while this side waits for it to exit.
+            string err = p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            // Only the last 600 characters of ffmpeg's output go into the message.
+            if (p.ExitCode != 0) throw new Exception("ffmpeg non ha completato l'operazione.\n" +
+                err.Substring(Math.Max(0, err.Length - 600)));
+        }
     }
     static string Safe(string n)
     {

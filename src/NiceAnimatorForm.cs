@@ -346,6 +346,7 @@ internal class NiceAnimatorForm : Form
         {
             if (updating || CurAnim == null) return;
             Anim a = CurAnim; a.Fps = (double)nFps.Value; a.Fw = (int)nW.Value; a.Fh = (int)nH.Value; a.HipX0 = (double)nHip.Value;
+            foreach (var t in thumbs.Values) if (t != null) t.Dispose();
             thumbs.Clear(); Dirty(); onionKey = null; RenderStage(false); strip.Invalidate();
         };
         nFps.ValueChanged += anchg; nW.ValueChanged += anchg; nH.ValueChanged += anchg; nHip.ValueChanged += anchg;
@@ -466,6 +467,7 @@ internal class NiceAnimatorForm : Form
         // Rebuilding resets refreshers. It must happen before RefreshPose below so that the new
         // controls are the ones filled.
         if (sideKey != SideKey()) BuildSide();      // cambio di scheletro: ricostruisce i comandi
+        foreach (var t in thumbs.Values) if (t != null) t.Dispose();
         thumbs.Clear(); onionKey = null;
         SyncAnimFields();
         RefreshPose();

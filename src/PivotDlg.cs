@@ -102,7 +102,7 @@ internal class PivotDlg
         // SelectedIndex was set before the handler was attached, so the initial part is only
         // fitted here.
         f.Shown += (s, e) => { PartDef p = rig.Parts[cur]; zoom = Math.Max(0.5, Math.Min(5, Math.Min(700.0 / p.W, 520.0 / p.H))); pic.Invalidate(); };
-        f.ShowDialog(owner);
+        using (f) f.ShowDialog(owner);
         // Pivots were edited in place on the rig, and it is recomputed however the dialog closes.
         rig.Compute();
     }

@@ -22,6 +22,7 @@ class PartDef
     }
     public void MakeDark()
     {
+        if(Dark!=null)Dark.Dispose();
         if(Img==null){Dark=null;return;}
         Dark=new Bitmap(Img.Width,Img.Height,PixelFormat.Format32bppArgb);
         // Locking as 32bppArgb gives one int per pixel, with rows packed, whatever the source

@@ -25,6 +25,11 @@ internal class SplashForm : Form
     }
 
     readonly Bitmap img = LoadSplash();
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing && img != null) img.Dispose();
+        base.Dispose(disposing);
+    }
 
     /// <summary>
     /// Returns null if the resource is missing or cannot be read.
