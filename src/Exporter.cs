@@ -64,8 +64,8 @@ static class Exporter
     {
         string a = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe");
         if (File.Exists(a)) return a;
-        string siti = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WinGet", "Links", "ffmpeg.exe");
-        if (File.Exists(siti)) return siti;
+        string winget = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WinGet", "Links", "ffmpeg.exe");
+        if (File.Exists(winget)) return winget;
         // PATH entries that make Path.Combine throw are skipped; null means ffmpeg was found in
         // none of the three places.
         foreach (string p in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
@@ -143,7 +143,7 @@ static class Exporter
     }
     // I fotogrammi da esportare. Senza interpolazione sono quelli definiti; con l'interpolazione il tempo scorre a passo fisso
     // (fps di esportazione) e si calcola la posa in quel momento, cosi' escono dei frame intermedi in piu'.
-    static List<Dictionary<string, object>> Poses(Project rig, Anim a, ExportOpts o, out double fps)
+    static List<Dictionary<string, object>> Poses(Project p, Anim a, ExportOpts o, out double fps)
     {
         List<Dictionary<string, object>> res = new List<Dictionary<string, object>>();
         // A single-frame animation has nothing to interpolate, so it keeps its own frame and fps.
@@ -159,15 +159,15 @@ static class Exporter
         // first pose at the end; e.g. 0.5 s at 30 fps gives 15 poses. At least one pose is always
         // produced.
         int n = Math.Max(1, (int)Math.Round(dur * fps));
-        for (int i = 0; i < n; i++) res.Add(PoseAt(a, i / fps, rig));
+        for (int i = 0; i < n; i++) res.Add(PoseAt(a, i / fps, p));
         return res;
     }
     // Un fotogramma dell'animazione renderizzato, con lo sfondo scelto se c'e'.
-    static Bitmap Frame(Project rig, Anim a, Dictionary<string, object> pose, ExportOpts o)
+    static Bitmap Frame(Project p, Anim a, Dictionary<string, object> pose, ExportOpts o)
     {
         // The render is copied onto a new 32-bit ARGB bitmap so the chosen background ends up
         // behind it; the caller owns and must dispose the result.
-        using (Bitmap tmp = rig.Render(a, pose, (double)o.Scale / rig.SSF, false))
+        using (Bitmap tmp = p.Render(a, pose, (double)o.Scale / p.SSF, false))
         {
             Bitmap b = new Bitmap(tmp.Width, tmp.Height, PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(b))
@@ -182,19 +182,18 @@ static class Exporter
     public static string Run(Project p, Anim current, string dest, ExportOpts o, Action<string> status)
     {
         List<Anim> anims = o.All ? p.Anims : new List<Anim> { current };
-        Project rig = p;
         switch (o.Format)
         {
             case 0:
                 foreach (Anim a in anims)
                 {
-                    double busted;
-                    List<Dictionary<string, object>> poses = Poses(rig, a, o, out busted);
+                    double fps;
+                    List<Dictionary<string, object>> poses = Poses(p, a, o, out fps);
                     string dir = Path.Combine(dest, Safe(a.Name));
                     Directory.CreateDirectory(dir);
                     status("PNG: " + a.Name);
                     for (int i = 0; i < poses.Count; i++)
-                        using (Bitmap b = Frame(rig, a, poses[i], o))
+                        using (Bitmap b = Frame(p, a, poses[i], o))
                             b.Save(Path.Combine(dir, Safe(a.Name) + "_" + (i + 1).ToString("0000") + ".png"), ImageFormat.Png);
                 }
                 return "Sequenze PNG salvate in " + dest;
@@ -207,12 +206,12 @@ static class Exporter
                     // With All, dest is a folder and each animation gets its own file; otherwise
                     // dest is the file itself.
                     string file = o.All ? Path.Combine(dest, Safe(a.Name) + Ext(o.Format)) : dest;
-                    Video(rig, a, file, o);
+                    Video(p, a, file, o);
                     n++;
                 }
                 return n + " file salvati.";
             case 5:
-                Sheet(rig, anims, dest, o);
+                Sheet(p, anims, dest, o);
                 return "Spritesheet salvata: " + dest;
             case 6:
                 // The pack is built only for the standard skeleton, so custom rigs are rejected
@@ -227,20 +226,20 @@ static class Exporter
                 return "";
         }
     }
-    static void Video(Project rig, Anim a, string file, ExportOpts o)
+    static void Video(Project p, Anim a, string file, ExportOpts o)
     {
         // This writes into the caller's options, so the dark background stays set for every later
         // animation and after the export ends.
-        if (o.Format == 3 && o.Bg == null) o.Bg = Color.FromArgb(24, 26, 31);  // MP4 non ha trasparenza: sfondo scuro di default
+        if (o.Format == 3 && o.Bg == null) o.Bg = Th.Bg1;  // MP4 non ha trasparenza: sfondo scuro di default
         double fps;
-        List<Dictionary<string, object>> poses = Poses(rig, a, o, out fps);
+        List<Dictionary<string, object>> poses = Poses(p, a, o, out fps);
         if (fps < 1) fps = 1;
         string tmp = Path.Combine(Path.GetTempPath(), "NiceAnimator_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(tmp);
         try
         {
             for (int i = 0; i < poses.Count; i++)
-                using (Bitmap b = Frame(rig, a, poses[i], o))
+                using (Bitmap b = Frame(p, a, poses[i], o))
                     b.Save(Path.Combine(tmp, (i + 1).ToString("00000") + ".png"), ImageFormat.Png);
             // The rate is formatted with the invariant culture so ffmpeg always gets a decimal
             // point, never a comma. The pattern %05d must match the five-digit names written
@@ -272,7 +271,7 @@ static class Exporter
         }
         finally { try { Directory.Delete(tmp, true); } catch { } }
     }
-    static void Sheet(Project rig, List<Anim> anims, string pngPath, ExportOpts o)
+    static void Sheet(Project p, List<Anim> anims, string pngPath, ExportOpts o)
     {
         // Dimensione di una cella: quella dell'animazione piu' grande (le altre ci stanno dentro).
         int cw = 0, ch = 0;
@@ -281,7 +280,7 @@ static class Exporter
         foreach (Anim a in anims)
         {
             double fa;
-            List<Dictionary<string, object>> ps = Poses(rig, a, o, out fa);
+            List<Dictionary<string, object>> ps = Poses(p, a, o, out fa);
             poseList.Add(new KeyValuePair<Anim, List<Dictionary<string, object>>>(a, ps));
             fpsOf[a] = fa;
             cw = Math.Max(cw, a.Fw * o.Scale);
@@ -295,7 +294,7 @@ static class Exporter
         if (rows * ch > 16384) throw new Exception("La spritesheet verrebbe troppo grande (" + (cols * cw) + "x" + (rows * ch) +
             "): riduci la scala o esporta meno animazioni.");
         Dictionary<string, object> frames = new Dictionary<string, object>();
-        Dictionary<string, object> anims2 = new Dictionary<string, object>();
+        Dictionary<string, object> animations = new Dictionary<string, object>();
         int rowOff = 0;
         using (Bitmap b = new Bitmap(cols * cw, rows * ch, PixelFormat.Format32bppArgb))
         {
@@ -314,21 +313,21 @@ static class Exporter
                         // leaves the rest of its cell empty, and the JSON records that smaller
                         // size.
                         int w = a.Fw * o.Scale, h = a.Fh * o.Scale;
-                        using (Bitmap fr = Frame(rig, a, kv.Value[i], o))
+                        using (Bitmap fr = Frame(p, a, kv.Value[i], o))
                             g.DrawImage(fr, x, y, w, h);
                         string fname = Safe(a.Name) + "_" + (i + 1).ToString("0000");
                         names.Add(fname);
                         frames[fname] = new Dictionary<string, object>
                         {
-                            { "frame", new Dictionary<string, object> { { "x", (object)x }, { "y", (object)y }, { "w", (object)w }, { "h", (object)h } } },
-                            { "rotated", (object)false }, { "trimmed", (object)false },
-                            { "spriteSourceSize", new Dictionary<string, object> { { "x", (object)0 }, { "y", (object)0 }, { "w", (object)w }, { "h", (object)h } } },
-                            { "sourceSize", new Dictionary<string, object> { { "w", (object)w }, { "h", (object)h } } }
+                            { "frame", new Dictionary<string, object> { { "x", x }, { "y", y }, { "w", w }, { "h", h } } },
+                            { "rotated", false }, { "trimmed", false },
+                            { "spriteSourceSize", new Dictionary<string, object> { { "x", 0 }, { "y", 0 }, { "w", w }, { "h", h } } },
+                            { "sourceSize", new Dictionary<string, object> { { "w", w }, { "h", h } } }
                         };
                     }
-                    anims2[a.Name] = new Dictionary<string, object>
+                    animations[a.Name] = new Dictionary<string, object>
                     {
-                        { "fps", (object)fpsOf[a] }, { "loop", (object)a.Loop }, { "frames", (object)names }
+                        { "fps", fpsOf[a] }, { "loop", a.Loop }, { "frames", names }
                     };
                     // Moves past the rows used by this animation, matching the count used to size
                     // the sheet.
@@ -339,14 +338,14 @@ static class Exporter
         }
         Dictionary<string, object> meta = new Dictionary<string, object>
         {
-            { "app", (object)"Nice Animator" }, { "version", (object)"1.0" },
-            { "image", (object)Path.GetFileName(pngPath) }, { "format", (object)"RGBA8888" },
-            { "size", new Dictionary<string, object> { { "w", (object)(cols * cw) }, { "h", (object)(rows * ch) } } },
-            { "scale", (object)"1" }
+            { "app", "Nice Animator" }, { "version", "1.0" },
+            { "image", Path.GetFileName(pngPath) }, { "format", "RGBA8888" },
+            { "size", new Dictionary<string, object> { { "w", cols * cw }, { "h", rows * ch } } },
+            { "scale", "1" }
         };
         Dictionary<string, object> sheet = new Dictionary<string, object>
         {
-            { "frames", (object)frames }, { "meta", (object)meta }, { "animations", (object)anims2 }
+            { "frames", frames }, { "meta", meta }, { "animations", animations }
         };
         // The JSON goes next to the PNG with the same name, written as UTF-8 without a byte order
         // mark.
