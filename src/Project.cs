@@ -49,10 +49,10 @@ class Project
             foreach (var v in b.Vars)
                 vars.Add(new Dictionary<string, object> {
                     { "name", v.Name }, { "png", v.Img == null ? "" : B64(v.Img) },
-                    { "px", Math.Round((double)v.Pivot.X, 2) }, { "py", Math.Round((double)v.Pivot.Y, 2) } });
+                    { "px", Math.Round(v.Pivot.X, 2) }, { "py", Math.Round(v.Pivot.Y, 2) } });
             bones.Add(new Dictionary<string, object> {
                 { "name", b.Name }, { "parent", b.Parent },
-                { "x", Math.Round((double)b.Pos.X, 2) }, { "y", Math.Round((double)b.Pos.Y, 2) },
+                { "x", Math.Round(b.Pos.X, 2) }, { "y", Math.Round(b.Pos.Y, 2) },
                 { "z", b.Z }, { "vars", vars } });
         }
         return bones;
@@ -125,7 +125,7 @@ class Project
         }
     }
 
-    static object PtArr(PointF p) { return new object[] { Math.Round((double)p.X, 2), Math.Round((double)p.Y, 2) }; }
+    static object PtArr(PointF p) { return new object[] { Math.Round(p.X, 2), Math.Round(p.Y, 2) }; }
 
     // ============================================================ IO PROGETTO
     public void Save(string path)
@@ -338,16 +338,16 @@ class Project
         R.SSF = (int)Js.Num(raw["SSF"], 3);
         R.BM = (int)Js.Num(raw["BM"], 35);
 
-        Dictionary<string, object> animData = null;
-        var pivOv = new List<KeyValuePair<string, object>>();
+        Dictionary<string, object> pivData = null;
+        var animList = new List<KeyValuePair<string, object>>();
         if (animfile != null)
         {
             string at = File.ReadAllText(animfile);
             var an = Js.Obj(ParseAssign(at, "window.RIG_ANIMS"));
             // Each RIG_ANIMS entry becomes one animation, named by its key, in the order the
             // entries are enumerated.
-            if (an != null) foreach (var kv in an) pivOv.Add(kv);
-            animData = Js.Obj(ParseAssign(at, "window.RIG_PIVOTS"));
+            if (an != null) foreach (var kv in an) animList.Add(kv);
+            pivData = Js.Obj(ParseAssign(at, "window.RIG_PIVOTS"));
         }
         var parts = Js.Obj(raw["parts"]);
         foreach (string n in Rig.PartNames)
@@ -370,13 +370,13 @@ class Project
                 foreach (var q in Js.Obj(pd["piv"])) { var a = Js.Arr(q.Value); part.Piv[q.Key] = new PointF((float)Js.Num(a[0], 0), (float)Js.Num(a[1], 0)); }
             // RIG_PIVOTS is applied after the rig_data pivots, so its values override them key by
             // key.
-            if (animData != null && animData.ContainsKey(n))
-                foreach (var q in Js.Obj(animData[n])) { var a = Js.Arr(q.Value); part.Piv[q.Key] = new PointF((float)Js.Num(a[0], 0), (float)Js.Num(a[1], 0)); }
+            if (pivData != null && pivData.ContainsKey(n))
+                foreach (var q in Js.Obj(pivData[n])) { var a = Js.Arr(q.Value); part.Piv[q.Key] = new PointF((float)Js.Num(a[0], 0), (float)Js.Num(a[1], 0)); }
             R.Parts[n] = part;
         }
         R.Compute();
 
-        foreach (var kv in pivOv) p.Anims.Add(AnimFromObj(kv.Key, Js.Obj(kv.Value)));
+        foreach (var kv in animList) p.Anims.Add(AnimFromObj(kv.Key, Js.Obj(kv.Value)));
         // The project always ends up with at least one animation.
         if (p.Anims.Count == 0) p.Anims.Add(new Anim { Frames = { Pose.Default() } });
         return p;
