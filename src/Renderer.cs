@@ -9,12 +9,12 @@ internal static class Renderer {
   /// Angle in degrees measured from straight down (+y) toward +x, matching Vec, so 0 means the limb
   /// hangs vertically.
   /// </summary>
-  static Func<double, double, double, double, double> cw = delegate (double x0, double y0, double x1, double y1) { return Math.Atan2(x1 - x0, y1 - y0) / D2R; };
+  static Func<double, double, double, double, double> angle = delegate (double x0, double y0, double x1, double y1) { return Math.Atan2(x1 - x0, y1 - y0) / D2R; };
   /// <summary>
   /// Wraps to [-180, 180], e.g. 200 becomes -160, so a bend is not read as a near-full turn.
   /// </summary>
-  static Func<double, double> cz = delegate (double d) { while (d > 180) d -= 360; while (d < -180) d += 360; return d; };
-  static Func<double, double, double, double> da = delegate (double v, double lo, double hi) { return Math.Max(lo, Math.Min(hi, v)); };
+  static Func<double, double> wrap = delegate (double d) { while (d > 180) d -= 360; while (d < -180) d += 360; return d; };
+  static Func<double, double, double, double> clamp = delegate (double v, double lo, double hi) { return Math.Max(lo, Math.Min(hi, v)); };
 
   static double[] Vec(double th, double l) { return new double[] { Math.Sin(th) * l, Math.Cos(th) * l }; }
   static double[] Rot(double x, double y, double th) {
@@ -180,29 +180,29 @@ internal static class Renderer {
     // The last character is the side; names outside these segments change nothing.
     string s = name.Substring(name.Length - 1), segn = name.Substring(0, name.Length - 1);
     if (segn == "hip") {
-      Pose.SetA(p, "leg" + s, 0, Math.Round(cw(0, hipY, x, y), 1));
+      Pose.SetA(p, "leg" + s, 0, Math.Round(angle(0, hipY, x, y), 1));
     } else if (segn == "knee") {
       double a = Pose.A(p, "leg" + s, 0, 0);
       var k = j["knee" + s];
       // Knee bend is thigh angle minus shin direction. For example, thigh 20 with the drag at -30
       // gives 50, clamped to 0..150.
-      double d = cz(a - cw(k.X / xs, k.Y, x, y));
-      Pose.SetA(p, "leg" + s, 1, da(d, 0, 150));
+      double d = wrap(a - angle(k.X / xs, k.Y, x, y));
+      Pose.SetA(p, "leg" + s, 1, clamp(d, 0, 150));
       // Rounds the value just clamped and stored above.
       Pose.SetA(p, "leg" + s, 1, Math.Round(Pose.A(p, "leg" + s, 1, 0), 1));
     } else if (segn == "ank") {
       var k = j["ank" + s];
       // Stored as the foot angle in degrees, overriding the derived default.
-      p["fp" + s] = Math.Round(da(cw(k.X / xs, k.Y, x, y), -100, 80), 1);
+      p["fp" + s] = Math.Round(clamp(angle(k.X / xs, k.Y, x, y), -100, 80), 1);
     } else if (segn == "sh") {
       var k = j["sh"];
-      Pose.SetA(p, "arm" + s, 0, Math.Round(cw(k.X / xs, k.Y, x, y), 1));
+      Pose.SetA(p, "arm" + s, 0, Math.Round(angle(k.X / xs, k.Y, x, y), 1));
     } else if (segn == "el") {
       double u = Pose.A(p, "arm" + s, 0, 0);
       var k = j["el" + s];
       // Elbow bend is forearm direction minus upper arm, clamped to 0..160.
-      double e = cz(cw(k.X / xs, k.Y, x, y) - u);
-      Pose.SetA(p, "arm" + s, 1, Math.Round(da(e, 0, 160), 1));
+      double e = wrap(angle(k.X / xs, k.Y, x, y) - u);
+      Pose.SetA(p, "arm" + s, 1, Math.Round(clamp(e, 0, 160), 1));
     }
   }
 

@@ -81,7 +81,7 @@ static class Spine {
 
         // --- scheletro ---
         var bones = new List<object>();
-        Action<string, string, double, double> nn = (nm, par, bx, by) => {
+        Action<string, string, double, double> addBone = (nm, par, bx, by) => {
             var b = D("name", nm);
             if (par != null) b["parent"] = par;
             // Zero offsets are left out, so the key falls back to the default of 0.
@@ -89,45 +89,45 @@ static class Spine {
             if (Math.Abs(by) > 1e-9) b["y"] = R(by);
             bones.Add(b);
         };
-        nn("root", null, 0, 0);
-        nn("hip", "root", 0, hy0);
-        nn("torso", "hip", 0, 0);
-        nn("head", "torso", rig.NeckRel.X, -rig.NeckRel.Y);
+        addBone("root", null, 0, 0);
+        addBone("hip", "root", 0, hy0);
+        addBone("torso", "hip", 0, 0);
+        addBone("head", "torso", rig.NeckRel.X, -rig.NeckRel.Y);
         foreach (string s in new string[] { "B", "F" }) {
-            nn("armU_" + s, "torso", rig.ShRel.X, -rig.ShRel.Y);
+            addBone("armU_" + s, "torso", rig.ShRel.X, -rig.ShRel.Y);
             var pa = off.Invoke(BAU, rig.LAU);
-            nn("armL_" + s, "armU_" + s, pa[0], pa[1]);
+            addBone("armL_" + s, "armU_" + s, pa[0], pa[1]);
         }
         foreach (string s in new string[] { "B", "F" }) {
-            nn("thigh_" + s, "hip", 0, 0);
+            addBone("thigh_" + s, "hip", 0, 0);
             // thighI and shinI carry only the stretch scale, so it affects the limb image but not
             // the child bones hanging from thigh and shin.
-            nn("thighI_" + s, "thigh_" + s, 0, 0);
+            addBone("thighI_" + s, "thigh_" + s, 0, 0);
             var pa = off.Invoke(BT, rig.LT);
-            nn("shin_" + s, "thigh_" + s, pa[0], pa[1]);
-            nn("shinI_" + s, "shin_" + s, 0, 0);
+            addBone("shin_" + s, "thigh_" + s, pa[0], pa[1]);
+            addBone("shinI_" + s, "shin_" + s, 0, 0);
             var pb = off.Invoke(BS, rig.LS);
-            nn("foot_" + s, "shin_" + s, pb[0], pb[1]);
+            addBone("foot_" + s, "shin_" + s, pb[0], pb[1]);
         }
 
         // --- slot (ordine di disegno, basso → alto) e skin ---
         var slotDefs = new List<string[]>(); // slot ordine, bone, attachment, dark
-        Action<string, string, string, bool> so = (sn, bn, part, dark)
+        Action<string, string, string, bool> addSlot = (sn, bn, part, dark)
             => slotDefs.Add(new string[] { sn, bn, part, dark ? "1" : "0" });
         // The call order is the draw order; back-side parts must come before the torso.
-        so("armU_B", "armU_B", "armU", true);
-        so("armL_B", "armL_B", "armL", true);
-        so("thigh_B", "thighI_B", "thigh", true);
-        so("shin_B", "shinI_B", "shin", true);
-        so("foot_B", "foot_B", "foot", true);
-        so("torso", "torso", "torso", false);
-        so("torsoNH", "torso", "torsoNH", false);       // torso senza testa (quando la testa ruota)
-        so("head", "head", "head", false);
-        so("thigh_F", "thighI_F", "thigh", false);
-        so("shin_F", "shinI_F", "shin", false);
-        so("foot_F", "foot_F", "foot", false);
-        so("armU_F", "armU_F", "armU", false);
-        so("armL_F", "armL_F", "armL", false);
+        addSlot("armU_B", "armU_B", "armU", true);
+        addSlot("armL_B", "armL_B", "armL", true);
+        addSlot("thigh_B", "thighI_B", "thigh", true);
+        addSlot("shin_B", "shinI_B", "shin", true);
+        addSlot("foot_B", "foot_B", "foot", true);
+        addSlot("torso", "torso", "torso", false);
+        addSlot("torsoNH", "torso", "torsoNH", false);       // torso senza testa (quando la testa ruota)
+        addSlot("head", "head", "head", false);
+        addSlot("thigh_F", "thighI_F", "thigh", false);
+        addSlot("shin_F", "shinI_F", "shin", false);
+        addSlot("foot_F", "foot_F", "foot", false);
+        addSlot("armU_F", "armU_F", "armU", false);
+        addSlot("armL_F", "armL_F", "armL", false);
 
         // un attachment per slot: posizionato col pivot giusto rispetto all'osso del suo slot
         var slots = new List<object>();
