@@ -79,7 +79,7 @@ internal static class PdfVec
     /// Returns null when the WinRT type cannot be resolved, which OpenPage turns into its Windows
     /// 10/11 message.
     /// </summary>
-    static Type WT(string n){ return Type.GetType(n + ", Windows, ContentType=WindowsRuntime"); }
+    static Type WinRtType(string n){ return Type.GetType(n + ", Windows, ContentType=WindowsRuntime"); }
     /// <summary>
     /// Loaded once and reused on later calls.
     /// </summary>
@@ -99,7 +99,7 @@ internal static class PdfVec
         {
             // Picks the one-argument generic AsTask for IAsyncOperation`1 and closes it over the
             // operation's result type.
-            MethodInfo asTask = Enumerable.First(ext.GetMethods(), m => m.Name == "AsTask" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.Name == "IAsyncOperation`1");
+            MethodInfo asTask = ext.GetMethods().First(m => m.Name == "AsTask" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.Name == "IAsyncOperation`1");
             MethodInfo gen = asTask.MakeGenericMethod(rt.GetGenericArguments()[0]);
             t = (Task)gen.Invoke(null, new object[] { op });
             t.Wait();
@@ -107,7 +107,7 @@ internal static class PdfVec
         }
         else
         {
-            MethodInfo asTask = Enumerable.First(ext.GetMethods(), m => m.Name == "AsTask" && !m.IsGenericMethodDefinition && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.Name == "IAsyncAction");
+            MethodInfo asTask = ext.GetMethods().First(m => m.Name == "AsTask" && !m.IsGenericMethodDefinition && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.Name == "IAsyncAction");
             t = (Task)asTask.Invoke(null, new object[] { op });
             t.Wait();
             return null;
@@ -125,13 +125,13 @@ internal static class PdfVec
 
     static PageInfo OpenPage(string path, int index = 0)
     {
-        Type tFile = WT("Windows.Storage.StorageFile");
-        Type tDoc = WT("Windows.Data.Pdf.PdfDocument");
+        Type tFile = WinRtType("Windows.Storage.StorageFile");
+        Type tDoc = WinRtType("Windows.Data.Pdf.PdfDocument");
         // Checked before any file access so the message explains the missing platform.
         if (tFile == null || tDoc == null) throw new Exception("Per i file AI e PDF serve Windows 10 o 11.");
         MethodInfo getFile = tFile.GetMethod("GetFileFromPathAsync");
         object file = CallAsync(getFile, null, Path.GetFullPath(path));
-        MethodInfo loadAsync = Enumerable.First(tDoc.GetMethods(), m => m.Name == "LoadFromFileAsync" && m.GetParameters().Length == 1);
+        MethodInfo loadAsync = tDoc.GetMethods().First(m => m.Name == "LoadFromFileAsync" && m.GetParameters().Length == 1);
         object doc = CallAsync(loadAsync, null, file);
         MethodInfo getPage = tDoc.GetMethod("GetPage");
         PageInfo pi = new PageInfo{ Doc = doc, TPage = getPage.ReturnType };
@@ -174,11 +174,11 @@ internal static class PdfVec
     {
         return OnPool<int>(delegate
         {
-            Type tDoc = WT("Windows.Data.Pdf.PdfDocument");
-            Type tFile = WT("Windows.Storage.StorageFile");
+            Type tDoc = WinRtType("Windows.Data.Pdf.PdfDocument");
+            Type tFile = WinRtType("Windows.Storage.StorageFile");
             MethodInfo getFile = tFile.GetMethod("GetFileFromPathAsync");
             object file = CallAsync(getFile, null, Path.GetFullPath(path));
-            MethodInfo loadAsync = Enumerable.First(tDoc.GetMethods(), m => m.Name == "LoadFromFileAsync" && m.GetParameters().Length == 1);
+            MethodInfo loadAsync = tDoc.GetMethods().First(m => m.Name == "LoadFromFileAsync" && m.GetParameters().Length == 1);
             object doc = CallAsync(loadAsync, null, file);
             return Convert.ToInt32(tDoc.GetProperty("PageCount").GetValue(doc));
         });
@@ -188,7 +188,7 @@ internal static class PdfVec
     {
         // Every failure is rethrown with the file name and the AI-compatibility hint, keeping the
         // original message.
-        try { Func<Bitmap> f = delegate { return RenderCore(path, maxSide, page); }; return OnPool<Bitmap>(f); }
+        try { return OnPool(() => RenderCore(path, maxSide, page)); }
         catch (Exception e) { throw new Exception("Impossibile leggere il file " + Path.GetFileName(path) + ". I file .ai devono essere salvati con \"Crea file compatibile PDF\" (Illustrator lo fa di default). Dettagli: " + e.Message); }
     }
 
@@ -206,7 +206,7 @@ internal static class PdfVec
             // Hard cap of 8192 per side, keeping the ratio. 10000x5000 becomes 8192x4096.
             if (W > 8192 || H > 8192) { double r = 8192.0 / Math.Max(W, H); W = (int)(W * r); H = (int)(H * r); }
 
-            Type tOpt = WT("Windows.Data.Pdf.PdfPageRenderOptions");
+            Type tOpt = WinRtType("Windows.Data.Pdf.PdfPageRenderOptions");
             object opts = Activator.CreateInstance(tOpt);
             tOpt.GetProperty("DestinationWidth").SetValue(opts, (uint)W);
             tOpt.GetProperty("DestinationHeight").SetValue(opts, (uint)H);
@@ -224,16 +224,16 @@ internal static class PdfVec
                 pBg.SetValue(opts, col);
             }
 
-            Type tStream = WT("Windows.Storage.Streams.InMemoryRandomAccessStream");
+            Type tStream = WinRtType("Windows.Storage.Streams.InMemoryRandomAccessStream");
             object stream = Activator.CreateInstance(tStream);
             try
             {
-                MethodInfo render = Enumerable.First(pi.TPage.GetMethods(), m => m.Name == "RenderToStreamAsync" && m.GetParameters().Length == 2);
+                MethodInfo render = pi.TPage.GetMethods().First(m => m.Name == "RenderToStreamAsync" && m.GetParameters().Length == 2);
                 CallAsync(render, pi.Page, stream, opts);
                 // The render leaves the stream position at the end, so it is rewound before
                 // reading.
                 tStream.GetMethod("Seek").Invoke(stream, new object[] { 0UL });
-                MethodInfo asStream = Enumerable.First(Rt().GetType("System.IO.WindowsRuntimeStreamExtensions").GetMethods(), m => m.Name == "AsStreamForRead" && m.GetParameters().Length == 1);
+                MethodInfo asStream = Rt().GetType("System.IO.WindowsRuntimeStreamExtensions").GetMethods().First(m => m.Name == "AsStreamForRead" && m.GetParameters().Length == 1);
                 using (Stream ms = (Stream)asStream.Invoke(null, new object[] { stream }))
                 using (Image img = Image.FromStream(ms))
                 {
