@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Linq;
 using System.Windows.Forms;
 
 // ===================== Form principale =====================
@@ -24,7 +25,7 @@ internal class NiceAnimatorForm : Form
     /// Pointer moves only set renderPending. This timer draws at most once per tick, so a burst of
     /// moves costs a single render.
     /// </summary>
-    Timer rt = new Timer { Interval = 15 };   // accumula gli spostamenti del mouse e li rende una sola volta
+    Timer renderTimer = new Timer { Interval = 15 };   // accumula gli spostamenti del mouse e li rende una sola volta
     /// <summary>
     /// One-shot delay after the last pose change. When it fires, the current frame's thumbnail is
     /// dropped so the strip redraws it once dragging has stopped.
@@ -129,8 +130,8 @@ internal class NiceAnimatorForm : Form
         timer.Tick += delegate { Tick(); };
         // Pending changes are drawn with the fast render path, and the flag is cleared first so a
         // new change during the render is not lost.
-        rt.Tick += delegate { if (renderPending) { renderPending = false; RenderStage(true); } };
-        rt.Start();
+        renderTimer.Tick += delegate { if (renderPending) { renderPending = false; RenderStage(true); } };
+        renderTimer.Start();
         // Runs once per pause: the timer stops itself, then forces the current thumbnail to be
         // re-rendered.
         settle.Tick += delegate { settle.Stop(); if (CurPose != null) thumbs.Remove(CurPose); strip.Invalidate(); };
@@ -261,8 +262,8 @@ internal class NiceAnimatorForm : Form
         // Changes whenever bone names or variant names change. InvalidateAll compares it to
         // rebuild the side panel only when the skeleton's structure differs. Every human rig
         // shares the key "h".
-        if (P.Custom) return "c:" + string.Join("|", System.Linq.Enumerable.Select(P.Skel.Bones, b => b.Name + ":"
-            + string.Join(",", System.Linq.Enumerable.Select(b.Vars, v => v.Name))));
+        if (P.Custom) return "c:" + string.Join("|", P.Skel.Bones.Select(b => b.Name + ":"
+            + string.Join(",", b.Vars.Select(v => v.Name))));
         return "h";
     }
     void BuildCustomSide()
@@ -284,7 +285,7 @@ internal class NiceAnimatorForm : Form
             sl.ValueChanged += delegate(object o, EventArgs e) { if (updating || CurPose == null) return; CurPose[k] = sl.Value; PoseChanged(); };
             refreshers.Add(delegate { sl.SetSilently(CurPose == null ? 0 : Pose.N(CurPose, k, 0)); });
         }
-        var forked = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(P.Skel.Bones, b => b.Vars.Count > 1));
+        var forked = P.Skel.Bones.Where(b => b.Vars.Count > 1).ToList();
         if (forked.Count > 0)
         {
             s = side.AddSection("FORME (varianti dei pezzi)", true);
@@ -342,14 +343,14 @@ internal class NiceAnimatorForm : Form
         side.Add(sec, r2, 34);
         // Writes all four fields together. The frame size and hip X affect every rendered frame,
         // so thumbnails and onion frames are all invalidated.
-        EventHandler anchg = delegate
+        EventHandler animFieldsChanged = delegate
         {
             if (updating || CurAnim == null) return;
             Anim a = CurAnim; a.Fps = (double)nFps.Value; a.Fw = (int)nW.Value; a.Fh = (int)nH.Value; a.HipX0 = (double)nHip.Value;
             foreach (var t in thumbs.Values) if (t != null) t.Dispose();
             thumbs.Clear(); Dirty(); onionKey = null; RenderStage(false); strip.Invalidate();
         };
-        nFps.ValueChanged += anchg; nW.ValueChanged += anchg; nH.ValueChanged += anchg; nHip.ValueChanged += anchg;
+        nFps.ValueChanged += animFieldsChanged; nW.ValueChanged += animFieldsChanged; nH.ValueChanged += animFieldsChanged; nHip.ValueChanged += animFieldsChanged;
         // Custom skeletons get bone sliders instead of the fixed human controls, so the human
         // sections below are skipped.
         if (P.Custom)
@@ -788,7 +789,7 @@ internal class NiceAnimatorForm : Form
     {
         // Produces "nuova", then "nuova2", "nuova3", and so on until the name is unused.
         string n = b; int i = 2;
-        while (System.Linq.Enumerable.Any(P.Anims, a => a.Name == n)) n = b + i++;
+        while (P.Anims.Any(a => a.Name == n)) n = b + i++;
         return n;
     }
     string Ask(string title, string def)
