@@ -21,7 +21,7 @@ internal static class SpineCustom {
     /// Bones named "root" are renamed because a synthetic "root" bone is added first, and two bones
     /// may not share a name.
     /// </summary>
-    static string BN(Bone b) { return b.Name == "root" ? "root_osso" : b.Name; }
+    static string BoneName(Bone b) { return b.Name == "root" ? "root_osso" : b.Name; }
     public static void Export(Project p, List<Anim> anims, string dir, string ver) {
         var sk = p.Skel;
         if (sk == null || !sk.Ready) throw new Exception("Lo scheletro e' vuoto.");
@@ -74,14 +74,13 @@ internal static class SpineCustom {
         // The synthetic root parents every bone without a parent and carries the root translate
         // timeline.
         bones.Add(D("name", "root"));
-        var spineBones = bones;
         foreach (Bone b in sk.Bones) {
-            var o = D("name", BN(b), "parent", b.Parent == null ? "root" : BN(sk.Find(b.Parent)));
+            var o = D("name", BoneName(b), "parent", b.Parent == null ? "root" : BoneName(sk.Find(b.Parent)));
             if (Math.Abs(b.Pos.X) > 1e-9) o["x"] = R(b.Pos.X);
             // Y and angles are negated because image coordinates grow downward while the
             // skeleton's grow upward.
             if (Math.Abs(b.Pos.Y) > 1e-9) o["y"] = R(-b.Pos.Y);
-            spineBones.Add(o);
+            bones.Add(o);
         }
         var slots = new List<object>();
         var skinCt = new Dictionary<string, object>();
@@ -89,9 +88,9 @@ internal static class SpineCustom {
         foreach (Bone b in sk.DrawOrder()) {
             if (!b.Vars.Any(v => v.Img != null)) continue;
             slotBones.Add(b);
-            string def2 = b.Vars[0].Img != null ? keyOf[b.Vars[0]] : null;
-            var sl = D("name", BN(b), "bone", BN(b));
-            if (def2 != null) sl["attachment"] = def2;
+            string defAtt = b.Vars[0].Img != null ? keyOf[b.Vars[0]] : null;
+            var sl = D("name", BoneName(b), "bone", BoneName(b));
+            if (defAtt != null) sl["attachment"] = defAtt;
             slots.Add(sl);
             var ats = new Dictionary<string, object>();
             foreach (Variant v in b.Vars) if (v.Img != null) {
@@ -101,7 +100,7 @@ internal static class SpineCustom {
                                   "y", R(-(v.Img.Height / 2.0 - v.Pivot.Y)),
                                   "width", v.Img.Width, "height", v.Img.Height);
             }
-            skinCt[BN(b)] = ats;
+            skinCt[BoneName(b)] = ats;
         }
         var anJ = new Dictionary<string, object>();
         foreach (Anim a in anims) anJ[a.Name] = Bake(p, a, slotBones, keyOf);
@@ -109,7 +108,7 @@ internal static class SpineCustom {
         var skJ = D("hash", "nice-animator", "spine", ver,
             "x", R(-f1.Fw / 2.0), "y", R(-f1.Fh / 2.0), "width", f1.Fw, "height", f1.Fh,
             "images", "./", "audio", "");
-        var doc = D("skeleton", skJ, "bones", spineBones, "slots", slots,
+        var doc = D("skeleton", skJ, "bones", bones, "slots", slots,
             "skins", new List<object>() { D("name", "default", "attachments", skinCt) },
             "animations", anJ);
         File.WriteAllText(Path.Combine(dir, fname + ".json"), Js.Write(doc), new UTF8Encoding(false));
@@ -126,7 +125,7 @@ internal static class SpineCustom {
         var trans = new List<object>();
         var atts = new Dictionary<string, List<object>>();
         var last = new Dictionary<string, string>();
-        foreach (Bone b in sk.Bones) rots[BN(b)] = new List<object>();
+        foreach (Bone b in sk.Bones) rots[BoneName(b)] = new List<object>();
         // k runs up to n so the end time is keyed too; n = 0 yields one key at time 0.
         for (int k = 0; k <= n; k++) {
             double ts = n == 0 ? 0 : span * k / n;
@@ -135,7 +134,7 @@ internal static class SpineCustom {
             trans.Add(D("time", t, "x", R(Pose.N(pose, "dx")), "y", R(-Pose.N(pose, "dy"))));
             foreach (Bone b in sk.Bones) {
                 double ang = -SkelRender.Ang(pose, b.Name);
-                rots[BN(b)].Add(D("time", t, "value", R(ang), "angle", R(ang)));
+                rots[BoneName(b)].Add(D("time", t, "value", R(ang), "angle", R(ang)));
             }
             foreach (Bone b in slotBones) {
                 // A bone with a single variant never switches, so it gets no attachment timeline.
@@ -145,15 +144,15 @@ internal static class SpineCustom {
                 string cur;
                 // A key is written only when the attachment changes; the first sample always
                 // writes one.
-                if (!last.TryGetValue(BN(b), out cur) || cur != want) {
-                    last[BN(b)] = want;
-                    if (!atts.ContainsKey(BN(b))) atts[BN(b)] = new List<object>();
-                    atts[BN(b)].Add(D("time", t, "name", want));
+                if (!last.TryGetValue(BoneName(b), out cur) || cur != want) {
+                    last[BoneName(b)] = want;
+                    if (!atts.ContainsKey(BoneName(b))) atts[BoneName(b)] = new List<object>();
+                    atts[BoneName(b)].Add(D("time", t, "name", want));
                 }
             }
         }
         var bo = new Dictionary<string, object>();
-        foreach (Bone b in sk.Bones) bo[BN(b)] = D("rotate", rots[BN(b)]);
+        foreach (Bone b in sk.Bones) bo[BoneName(b)] = D("rotate", rots[BoneName(b)]);
         bo["root"] = D("translate", trans);
         var sl = new Dictionary<string, object>();
         foreach (var kv in atts) sl[kv.Key] = D("attachment", kv.Value);
