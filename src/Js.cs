@@ -19,7 +19,7 @@ static class Js
     /// <summary>
     /// Returns null when o is not a list.
     /// </summary>
-    public static IList<object> Arr(object o){ IList<object> l=o as IList<object>; if(l!=null)return l; ArrayList a=o as ArrayList; if(a!=null)return a.Cast<object>().ToList(); object[] x=o as object[]; return x!=null?x:null; }
+    public static IList<object> Arr(object o){ IList<object> l=o as IList<object>; if(l!=null)return l; ArrayList a=o as ArrayList; if(a!=null)return a.Cast<object>().ToList(); return o as object[]; }
     /// <summary>
     /// Null or non-numeric input gives def instead of throwing. Invariant culture reads "1.5" the
     /// same under any locale.

@@ -52,21 +52,21 @@ internal static class SkelTest
         SpineCustom.Export(back, back.Anims, scust, "4.1.24");
         var root = Js.Obj(Js.Parse(File.ReadAllText(Path.Combine(scust, "Prova.json"))));
         var bones = Js.Arr(root["bones"]);
-        var atl = Js.Obj(Js.Obj(Js.Obj(root["animations"])["prova"])["bones"]);
+        var timelines = Js.Obj(Js.Obj(Js.Obj(root["animations"])["prova"])["bones"]);
         var names = new List<string>();
         var parent = new Dictionary<string, string>();
-        var restX = new Dictionary<string, double[]>();
+        var rest = new Dictionary<string, double[]>();
         foreach (var bo in bones)
         {
             var d = Js.Obj(bo);
             string nm = (string)d["name"]; names.Add(nm);
             parent[nm] = d.ContainsKey("parent") ? (string)d["parent"] : null;
             // A missing x or y means 0.
-            restX[nm] = new[] { Js.Num(d.ContainsKey("x") ? d["x"] : null, 0), Js.Num(d.ContainsKey("y") ? d["y"] : null, 0) };
+            rest[nm] = new[] { Js.Num(d.ContainsKey("x") ? d["x"] : null, 0), Js.Num(d.ContainsKey("y") ? d["y"] : null, 0) };
         }
         // The sample count comes from the root translate timeline. Every other channel is indexed
         // with the same fi, so each needs at least that many keys.
-        int nfr = Js.Arr(Js.Obj(atl["root"])["translate"]).Count;
+        int nfr = Js.Arr(Js.Obj(timelines["root"])["translate"]).Count;
         double maxErr = 0; var an = back.Anims[0];
         // Checks only the first, roughly one-third, middle and last samples.
         foreach (var fi in new[] { 0, nfr / 3, nfr / 2, nfr - 1 })
@@ -79,17 +79,17 @@ internal static class SkelTest
             var mats = new Dictionary<string, M>();
             foreach (string nm in names)
             {
-                double tx = restX[nm][0], ty = restX[nm][1], rot = 0;
-                var ch = Js.Obj(atl[nm]);
+                double tx = rest[nm][0], ty = rest[nm][1], rot = 0;
+                var ch = Js.Obj(timelines[nm]);
                 if (ch.ContainsKey("rotate")) rot = Js.Num(Js.Obj(Js.Arr(ch["rotate"])[fi])["value"], 0);
                 if (ch.ContainsKey("translate")) { var k2 = Js.Obj(Js.Arr(ch["translate"])[fi]); tx += Js.Num(k2["x"], 0); ty += Js.Num(k2["y"], 0); }
                 double r = rot * Math.PI / 180;
                 // Rotation by rot degrees plus the rest offset and the keyed offset, in the layout
                 // Mul expects.
-                var Mb = new M { a = Math.Cos(r), b = -Math.Sin(r), c = Math.Sin(r), d = Math.Cos(r), tx = tx, ty = ty };
+                var local = new M { a = Math.Cos(r), b = -Math.Sin(r), c = Math.Sin(r), d = Math.Cos(r), tx = tx, ty = ty };
                 // Parents must come before children in the exported bone list, or the parent
                 // matrix lookup here throws.
-                mats[nm] = parent[nm] == null ? Mb : M.Mul(mats[parent[nm]], Mb);
+                mats[nm] = parent[nm] == null ? local : M.Mul(mats[parent[nm]], local);
             }
             foreach (Bone b in back.Skel.Bones)
             {
